@@ -74,7 +74,10 @@ namespace AcDasLocalLauncherLib
                     mHasHandle = mMutex.WaitOne(timeOut, false);
 
                 if (mHasHandle == false)
+                {
+                    mMutex.Close();
                     throw new TimeoutException("Timeout waiting for exclusive access on SingleInstance");
+                }
             }
             catch (AbandonedMutexException)
             {
