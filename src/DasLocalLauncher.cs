@@ -286,13 +286,12 @@ namespace AcDasLocalLauncherLib
         {
             // The expected layout matches the arguments written by createDasLocalProcess: --ApiKey
             // before --urls, each value separated by spaces. Surrounding quotes are trimmed.
-            string pattern1 =
+            string pattern =
                 @".+Das.Local.exe.+ --ApiKey=(?<ApiKey>[^ ]+) +.*--urls http://localhost:(?<Port>\w+).*";
-            Match match = Regex.Match(arguments, pattern1, RegexOptions.IgnoreCase);
+            Match match = Regex.Match(arguments, pattern, RegexOptions.IgnoreCase);
             if (match.Success)
             {
-                var apiKey1 = match.Groups["ApiKey"].Value.Trim('"');
-                return (match.Groups["Port"].Value.Trim('"'), apiKey1);
+                return (match.Groups["Port"].Value.Trim('"'), match.Groups["ApiKey"].Value.Trim('"'));
             }
             return (null!, null!);
 
