@@ -263,15 +263,15 @@ namespace AcDasLocalLauncherLib
         private List<DasLocalProcessInfo> getDasLocalInstances()
         {
             var info = new List<DasLocalProcessInfo>();
-            foreach (Process clsProcess in Process.GetProcessesByName("das.local"))
+            foreach (Process process in Process.GetProcessesByName("das.local"))
             {
                 try
                 {
-                    string args = getCommandLineArgs(clsProcess);
+                    string args = getCommandLineArgs(process);
                     (var port, var apiKey) = extractPortAndApiKey(args);
                     // When the command line does not match, port is null and int.Parse throws. The
                     // catch below then drops that process.
-                    info.Add(new DasLocalProcessInfo() { ApiKey = apiKey, Port = int.Parse(port), DasLocalProcess = clsProcess });
+                    info.Add(new DasLocalProcessInfo() { ApiKey = apiKey, Port = int.Parse(port), DasLocalProcess = process });
                 }
                 catch (Exception e)
                 {
