@@ -262,7 +262,7 @@ namespace AcDasLocalLauncherLib
         /// </summary>
         private List<DasLocalProcessInfo> getDasLocalInstances()
         {
-            var info = new List<DasLocalProcessInfo>();
+            var instances = new List<DasLocalProcessInfo>();
             foreach (Process process in Process.GetProcessesByName("das.local"))
             {
                 try
@@ -271,7 +271,7 @@ namespace AcDasLocalLauncherLib
                     (var port, var apiKey) = extractPortAndApiKey(args);
                     // When the command line does not match, port is null and int.Parse throws. The
                     // catch below then drops that process.
-                    info.Add(new DasLocalProcessInfo() { ApiKey = apiKey, Port = int.Parse(port), DasLocalProcess = process });
+                    instances.Add(new DasLocalProcessInfo() { ApiKey = apiKey, Port = int.Parse(port), DasLocalProcess = process });
                 }
                 catch (Exception e)
                 {
@@ -279,7 +279,7 @@ namespace AcDasLocalLauncherLib
                     Console.WriteLine(e.ToString());
                 }
             }
-            return info;
+            return instances;
         }
 
         private (string, string) extractPortAndApiKey(string arguments)
