@@ -26,7 +26,7 @@ namespace AcDasLocalLauncherLib
             var used = getPortsUsed();
             // Scans upward from the requested port and returns the first one with no active TCP
             // listener. If every port up to 65534 is taken, it falls back to the start port.
-            for (int port = startFromPort; port < 65535; port++)
+            for (int port = startFromPort; port < System.Net.IPEndPoint.MaxPort; port++)
             {
                 if (!used.Contains(port))
                 {
